@@ -152,11 +152,11 @@ namespace BelmeLor.EVNELIA.Logging.Tests
 		}
 
 		[Fact]
-		public void ClearAsync_CleansFolderNamedInConfiguration()
+		public async System.Threading.Tasks.Task ClearAsync_CleansFolderNamedInConfiguration()
 		{
 			Shipped();
 			var files = TaskFiles(Path.Combine("logs", "Clear" + Guid.NewGuid().ToString("N")), 8);
-			TaskLogger.ClearAsync(LogManager.Configuration).Wait();
+			await TaskLogger.ClearAsync(LogManager.Configuration);
 			AssertKeptNewest(files);
 		}
 	}
